@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Windows;
@@ -16,6 +17,7 @@ public partial class MainWindow : Window
     private CsvDocument? _document;
     private IReadOnlyList<CsvRow> _shownRows = [];
     private LinkedTextBlock? _copiedCell;
+    private int _filterColumnIndex;
 
     public MainWindow(string? filePath)
     {
@@ -64,6 +66,7 @@ public partial class MainWindow : Window
         _sort = null;
         _rowNumberSortDirection = null;
         _copiedCell = null;
+        FilterPopup.IsOpen = false;
         Title = $"{document.FileName} - Free2Csv";
 
         while (RowsGrid.Columns.Count > 1)
@@ -93,10 +96,19 @@ public partial class MainWindow : Window
     {
         var cell = new FrameworkElementFactory(typeof(LinkedTextBlock));
         cell.SetBinding(LinkedTextBlock.DisplayTextProperty, new Binding { Converter = new CellConverter(index) });
+        var filterButton = new Button { Content = "▾", Tag = index, Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(4, 0, 4, 0), ToolTip = "Filter" };
+        filterButton.Click += OnFilterButtonClick;
         return new DataGridTemplateColumn
         {
-            Header = new TextBlock { Text = CsvHeaderFormatter.DisplayName(header, index) },
+            Header = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Children = { new TextBlock { Text = CsvHeaderFormatter.DisplayName(header, index) }, filterButton }
+            },
             Width = new DataGridLength(width),
+            // The grid allows a header click on a template column only with a sort path; the
+            // Sorting handler sorts through the Core, so the path itself is never used.
+            SortMemberPath = $"Cells[{index}]",
             CellTemplate = new DataTemplate { VisualTree = cell }
         };
     }
@@ -111,7 +123,95 @@ public partial class MainWindow : Window
 
         _shownRows = CsvViewEngine.Apply(_document.Rows, _filters, _sort, _rowNumberSortDirection);
         RowsGrid.ItemsSource = _shownRows;
+        // A new ItemsSource clears the grid's sort arrows, so they are set again afterwards.
+        RowNumberColumn.SortDirection = ToListSortDirection(_rowNumberSortDirection);
+        for (var index = 1; index < RowsGrid.Columns.Count; index++)
+        {
+            RowsGrid.Columns[index].SortDirection = _sort?.ColumnIndex == index - 1
+                ? ToListSortDirection(_sort.Direction)
+                : null;
+        }
+
         StatusText.Text = $"Showing {_shownRows.Count:N0} of {_document.Rows.Count:N0} rows";
+    }
+
+    private void OnGridSorting(object sender, DataGridSortingEventArgs e)
+    {
+        e.Handled = true;
+        if (e.Column == RowNumberColumn)
+        {
+            _rowNumberSortDirection = NextDirection(_rowNumberSortDirection);
+            _sort = null;
+        }
+        else
+        {
+            var columnIndex = RowsGrid.Columns.IndexOf(e.Column) - 1;
+            _sort = new CsvSort(columnIndex, NextDirection(_sort?.ColumnIndex == columnIndex ? _sort.Direction : null));
+            _rowNumberSortDirection = null;
+        }
+
+        ShowRows();
+    }
+
+    private static CsvSortDirection NextDirection(CsvSortDirection? current)
+    {
+        return current == CsvSortDirection.Ascending ? CsvSortDirection.Descending : CsvSortDirection.Ascending;
+    }
+
+    private static ListSortDirection? ToListSortDirection(CsvSortDirection? direction)
+    {
+        return direction switch
+        {
+            CsvSortDirection.Ascending => ListSortDirection.Ascending,
+            CsvSortDirection.Descending => ListSortDirection.Descending,
+            _ => null
+        };
+    }
+
+    private void OnFilterButtonClick(object sender, RoutedEventArgs e)
+    {
+        if (_document is null)
+        {
+            return;
+        }
+
+        var button = (Button)sender;
+        _filterColumnIndex = (int)button.Tag;
+        _filters.TryGetValue(_filterColumnIndex, out var filter);
+        FilterOptionList.ItemsSource = _document.Rows
+            .GroupBy(row => row.CellAt(_filterColumnIndex))
+            .OrderBy(group => group.Key, StringComparer.CurrentCultureIgnoreCase)
+            .Select(group => new FilterValueOption(
+                group.Key,
+                group.Count(),
+                filter is null || filter.SelectedValues.Contains(group.Key)))
+            .ToList();
+        FilterPopup.PlacementTarget = button;
+        FilterPopup.IsOpen = true;
+    }
+
+    private void OnApplyFilterClick(object sender, RoutedEventArgs e)
+    {
+        var options = (List<FilterValueOption>)FilterOptionList.ItemsSource;
+        var selectedValues = options.Where(option => option.IsSelected).Select(option => option.RawValue).ToHashSet();
+        if (selectedValues.Count == options.Count)
+        {
+            _filters.Remove(_filterColumnIndex);
+        }
+        else
+        {
+            _filters[_filterColumnIndex] = new CsvFilter(_filterColumnIndex, selectedValues);
+        }
+
+        FilterPopup.IsOpen = false;
+        ShowRows();
+    }
+
+    private void OnClearFilterClick(object sender, RoutedEventArgs e)
+    {
+        _filters.Remove(_filterColumnIndex);
+        FilterPopup.IsOpen = false;
+        ShowRows();
     }
 
     private void OnCellCopyRequested(object sender, RoutedEventArgs e)
