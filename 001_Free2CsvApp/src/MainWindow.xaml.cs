@@ -4,12 +4,16 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using Free2Csv.Core;
 
 namespace Free2Csv.App;
 
 public partial class MainWindow : Window
 {
+    public static readonly DependencyProperty CurrentMatchProperty =
+        DependencyProperty.Register(nameof(CurrentMatch), typeof(CsvFindMatch), typeof(MainWindow));
+
     private readonly CancellationTokenSource _closing = new();
     private readonly Dictionary<int, CsvFilter> _filters = [];
     private CsvSort? _sort;
@@ -18,6 +22,8 @@ public partial class MainWindow : Window
     private IReadOnlyList<CsvRow> _shownRows = [];
     private LinkedTextBlock? _copiedCell;
     private int _filterColumnIndex;
+    private IReadOnlyList<CsvFindMatch> _matches = [];
+    private int _currentMatchIndex = -1;
 
     public MainWindow(string? filePath)
     {
@@ -31,6 +37,13 @@ public partial class MainWindow : Window
                 await LoadFileAsync(filePath);
             }
         };
+    }
+
+    /// <summary>The find match that the grid shows in the stronger colour, or null.</summary>
+    public CsvFindMatch? CurrentMatch
+    {
+        get => (CsvFindMatch?)GetValue(CurrentMatchProperty);
+        set => SetValue(CurrentMatchProperty, value);
     }
 
     private async void OnOpenClick(object sender, RoutedEventArgs e)
@@ -95,7 +108,13 @@ public partial class MainWindow : Window
     private DataGridTemplateColumn CreateColumn(string header, int index, double width)
     {
         var cell = new FrameworkElementFactory(typeof(LinkedTextBlock));
-        cell.SetBinding(LinkedTextBlock.DisplayTextProperty, new Binding { Converter = new CellConverter(index) });
+        var cellConverter = new CellConverter(index);
+        cell.SetBinding(LinkedTextBlock.DisplayTextProperty, new Binding { Converter = cellConverter });
+        cell.SetBinding(LinkedTextBlock.SearchTextProperty, new Binding(nameof(TextBox.Text)) { Source = FindBox });
+        var currentMatchStart = new MultiBinding { Converter = cellConverter };
+        currentMatchStart.Bindings.Add(new Binding());
+        currentMatchStart.Bindings.Add(new Binding(nameof(CurrentMatch)) { Source = this });
+        cell.SetBinding(LinkedTextBlock.CurrentMatchStartIndexProperty, currentMatchStart);
         var filterButton = new Button { Content = "▾", Tag = index, Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(4, 0, 4, 0), ToolTip = "Filter" };
         filterButton.Click += OnFilterButtonClick;
         return new DataGridTemplateColumn
@@ -132,7 +151,64 @@ public partial class MainWindow : Window
                 : null;
         }
 
-        StatusText.Text = $"Showing {_shownRows.Count:N0} of {_document.Rows.Count:N0} rows";
+        RunFind();
+    }
+
+    private void OnFindTextChanged(object sender, TextChangedEventArgs e)
+    {
+        RunFind();
+    }
+
+    private void OnFindKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter)
+        {
+            e.Handled = true;
+            MoveToMatch(forward: true);
+        }
+    }
+
+    private void OnPreviousClick(object sender, RoutedEventArgs e)
+    {
+        MoveToMatch(forward: false);
+    }
+
+    private void OnNextClick(object sender, RoutedEventArgs e)
+    {
+        MoveToMatch(forward: true);
+    }
+
+    /// <summary>Finds the box's text in the shown rows, since a match holds its view row index.</summary>
+    private void RunFind()
+    {
+        _matches = CsvFindEngine.Find(_shownRows, FindBox.Text);
+        _currentMatchIndex = -1;
+        MoveToMatch(forward: true);
+    }
+
+    private void MoveToMatch(bool forward)
+    {
+        _currentMatchIndex = CsvFindEngine.Move(_currentMatchIndex, _matches.Count, forward);
+        CurrentMatch = _currentMatchIndex < 0 ? null : _matches[_currentMatchIndex];
+        if (CurrentMatch is not null)
+        {
+            RowsGrid.ScrollIntoView(_shownRows[CurrentMatch.ViewRowIndex], RowsGrid.Columns[CurrentMatch.ColumnIndex + 1]);
+        }
+
+        if (_document is null)
+        {
+            return;
+        }
+
+        var status = $"Showing {_shownRows.Count:N0} of {_document.Rows.Count:N0} rows";
+        if (FindBox.Text.Length > 0)
+        {
+            status += _currentMatchIndex < 0
+                ? $"; no match for \"{FindBox.Text}\""
+                : $"; match {_currentMatchIndex + 1:N0} of {_matches.Count:N0}";
+        }
+
+        StatusText.Text = status;
     }
 
     private void OnGridSorting(object sender, DataGridSortingEventArgs e)
@@ -228,15 +304,31 @@ public partial class MainWindow : Window
         StatusText.Text = request.IsSelection ? "Copied the selected text." : "Copied the cell.";
     }
 
-    /// <summary>Reads one column's text from the CsvRow a grid row is bound to.</summary>
-    private sealed class CellConverter(int columnIndex) : IValueConverter
+    /// <summary>
+    /// Reads one column's text from the CsvRow a grid row is bound to, and where the current find
+    /// match starts in that cell (-1 when it is in another cell).
+    /// </summary>
+    private sealed class CellConverter(int columnIndex) : IValueConverter, IMultiValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             return value is CsvRow row ? row.CellAt(columnIndex) : string.Empty;
         }
 
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            return values[0] is CsvRow row && values[1] is CsvFindMatch match
+                && match.ColumnIndex == columnIndex && match.SourceRowNumber == row.SourceRowNumber
+                ? match.StartIndex
+                : -1;
+        }
+
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
         {
             throw new NotSupportedException();
         }
