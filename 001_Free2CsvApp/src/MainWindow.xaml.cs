@@ -87,9 +87,10 @@ public partial class MainWindow : Window
             RowsGrid.Columns.RemoveAt(RowsGrid.Columns.Count - 1);
         }
 
-        var estimatedWidths = document.Headers
-            .Select((header, index) => ColumnWidthEstimator.Estimate(
-                CsvHeaderFormatter.DisplayName(header, index),
+        var displayNames = document.Headers.Select(CsvHeaderFormatter.DisplayName).ToArray();
+        var estimatedWidths = displayNames
+            .Select((displayName, index) => ColumnWidthEstimator.Estimate(
+                displayName,
                 document.Rows.Select(row => row.CellAt(index))))
             .ToArray();
         var widths = ColumnWidthEstimator.FitToViewport(
@@ -97,15 +98,15 @@ public partial class MainWindow : Window
             RowsGrid.ActualWidth,
             RowNumberColumn.Width.Value,
             SystemParameters.VerticalScrollBarWidth);
-        for (var index = 0; index < document.Headers.Count; index++)
+        for (var index = 0; index < displayNames.Length; index++)
         {
-            RowsGrid.Columns.Add(CreateColumn(document.Headers[index], index, widths[index]));
+            RowsGrid.Columns.Add(CreateColumn(displayNames[index], index, widths[index]));
         }
 
         ShowRows();
     }
 
-    private DataGridTemplateColumn CreateColumn(string header, int index, double width)
+    private DataGridTemplateColumn CreateColumn(string displayName, int index, double width)
     {
         var cell = new FrameworkElementFactory(typeof(LinkedTextBlock));
         var cellConverter = new CellConverter(index);
@@ -122,7 +123,7 @@ public partial class MainWindow : Window
             Header = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                Children = { new TextBlock { Text = CsvHeaderFormatter.DisplayName(header, index) }, filterButton }
+                Children = { new TextBlock { Text = displayName }, filterButton }
             },
             Width = new DataGridLength(width),
             // The grid allows a header click on a template column only with a sort path; the
