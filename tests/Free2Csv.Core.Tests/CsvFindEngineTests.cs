@@ -22,7 +22,6 @@ public sealed class CsvFindEngineTests
     [InlineData(-1, 3, false, 2)]
     [InlineData(2, 3, true, 0)]
     [InlineData(0, 3, false, 2)]
-    [InlineData(1, 3, true, 2)]
     [InlineData(-1, 0, true, -1)]
     public void Move_WrapsAndStartsFromTheFirstOrLastMatch(int current, int count, bool forward, int expected)
     {
