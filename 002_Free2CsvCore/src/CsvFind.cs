@@ -6,7 +6,7 @@ namespace Free2Csv.Core;
 /// <summary>Identifies a case-insensitive substring in a visible row and column.</summary>
 public sealed record CsvFindMatch(int ViewRowIndex, int SourceRowNumber, int ColumnIndex, int StartIndex, int Length);
 
-/// <summary>Searches the sort- and filter-visible CSV grid with overlapping occurrences.</summary>
+/// <summary>Searches the sort- and filter-visible CSV grid with non-overlapping occurrences.</summary>
 public static class CsvFindEngine
 {
     public static IReadOnlyList<CsvFindMatch> Find(IReadOnlyList<CsvRow> rows, string query)
