@@ -1,9 +1,11 @@
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Navigation;
+using System.Windows.Threading;
 using Free2Csv.Core;
 
 namespace Free2Csv.App;
@@ -123,7 +125,7 @@ public sealed class LinkedTextBlock : RichTextBox
             var isSelection = !string.IsNullOrEmpty(selectedText);
             // With nothing selected, a click copies the whole cell text.
             RaiseCopyRequested(isSelection ? selectedText : DisplayText ?? string.Empty, isSelection);
-        }, System.Windows.Threading.DispatcherPriority.Input);
+        }, DispatcherPriority.Input);
     }
 
     public void ClearTextSelection()
@@ -211,7 +213,7 @@ public sealed class LinkedTextBlock : RichTextBox
 
                 var hyperlink = new Hyperlink(run) { NavigateUri = span.Uri };
                 hyperlink.Foreground = new SolidColorBrush(Color.FromRgb(0x05, 0x63, 0xC1));
-                hyperlink.TextDecorations = System.Windows.TextDecorations.Underline;
+                hyperlink.TextDecorations = TextDecorations.Underline;
                 hyperlink.ToolTip = $"Open {span.Uri.AbsoluteUri}";
                 hyperlink.RequestNavigate += OpenLink;
                 Inlines.Add(hyperlink);
@@ -259,7 +261,7 @@ public sealed class LinkedTextBlock : RichTextBox
 
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri)
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri)
             {
                 UseShellExecute = true
             });
