@@ -16,7 +16,7 @@ public static class CsvViewEngine
         // Filters are combined with AND, and applying them in column order keeps the result the
         // same whatever order the dictionary holds them in.
         if (filters != null)
-            foreach (CsvFilter? filter in filters.Values.OrderBy(filter => filter.ColumnIndex))
+            foreach (CsvFilter filter in filters.Values.OrderBy(filter => filter.ColumnIndex))
                 results = results.Where(row => filter.SelectedValues.Contains(row.CellAt(filter.ColumnIndex)));
         // Row-number ordering takes priority, so sort is ignored whenever a row-number direction
         // is given.
